@@ -1,4 +1,3 @@
-using Quarinix.Core.Benchmarks;
 using Quarinix.Core.Tweaks;
 using Quarinix.Core.Win;
 
@@ -151,7 +150,7 @@ internal static class Menu
         {
             Ui.Warn("No game selected — only machine-wide tweaks will run (press 6 to pick one)");
         }
-        await cmd.BoostAsync(profile, g);
+        await cmd.BoostAsync(profile, g, false);
         // Saved only after BoostAsync returns, so a boost that throws leaves the saved profile as
         // it was. Watch mode (option 8) reads this value. For example, Competitive is stored as
         // "competitive".

@@ -241,7 +241,7 @@ internal sealed class Commands
                 Ui.Step($"{t.Name}  [{t.Id}]  {Stars(t.Impact)}");
                 Ui.Dim("    " + Wrap(t.Explanation, 92, "    "));
                 var notes = new List<string>();
-                if (t.Risk == Risk.Confirm) notes.Add("needs confirmation");
+                if (t.Risk == Risk.NeedsConfirm) notes.Add("needs confirmation");
                 if (t.RequiresReboot) notes.Add("needs a reboot");
                 if (t.RequiresAdmin) notes.Add("needs admin");
                 if (t.RequiresGame) notes.Add("needs a selected game");
@@ -288,7 +288,7 @@ internal sealed class Commands
         var results = await _engine.RestoreAllAsync(Games(), m => Ui.Step(m), false);
         Console.WriteLine();
         PrintResults(results);
-        var restored = results.Count(r => r.Status == TweakStatus.Restored);
+        var restored = results.Count(r => r.Status == TweakStatus.Reverted);
         Console.WriteLine();
         if (restored > 0) Ui.Ok($"Restored {restored} item(s) to their original values");
         else Ui.Info("Nothing to restore");
@@ -471,11 +471,11 @@ internal sealed class Commands
             var (mark, colour) = r.Status switch
             {
                 TweakStatus.Applied => ("✔", ConsoleColor.Green),
-                TweakStatus.Restored => ("↺", ConsoleColor.Green),
-                TweakStatus.AlreadyApplied => ("=", ConsoleColor.DarkGreen),
-                TweakStatus.NotApplicable => ("–", ConsoleColor.DarkGray),
+                TweakStatus.Reverted => ("↺", ConsoleColor.Green),
+                TweakStatus.AlreadyOptimal => ("=", ConsoleColor.DarkGreen),
+                TweakStatus.NothingToRevert => ("–", ConsoleColor.DarkGray),
                 TweakStatus.Skipped => ("–", ConsoleColor.DarkGray),
-                TweakStatus.Unsupported => ("!", ConsoleColor.Yellow),
+                TweakStatus.Blocked => ("!", ConsoleColor.Yellow),
                 _ => ("✘", ConsoleColor.Red),
             };
             var prev = Console.ForegroundColor;
@@ -492,7 +492,7 @@ internal sealed class Commands
 
     public static string Stars(Impact i) => i switch
     {
-        Impact.Extreme => "★★★★★",
+        Impact.VeryHigh => "★★★★★",
         Impact.High => "★★★★",
         Impact.Medium => "★★★",
         Impact.Low => "★★",

@@ -12,9 +12,6 @@ using System.Threading.Tasks;
 
 namespace Quarinix.Core.Licensing;
 
-/// <summary>Everything stored on this machine about the current licence.</summary>
-public sealed record StoredLicense(string Token, LicenseInfo Info, DateTime LastServerCheckUtc);
-
 /// <summary>
 /// Talks to the Quarinix licence server (the website, /api/activate | /api/verify) and keeps a copy
 /// of the last known-good token locally so the app also works until the offline grace period runs
@@ -399,8 +396,10 @@ public sealed class LicenseClient
             if (i <= 0) return false;
             var payloadBytes = Encoding.UTF8.GetBytes(token[..i]);
             var sig = FromBase64Url(token[(i + 1)..]);
-            using var ecdsa = ECDsa.Create();
-            ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKeySpkiBase64), out _);
+            // A P-256 SubjectPublicKeyInfo ends with the uncompressed point: 04, then X and Y of 32 bytes each.
+            var spki = Convert.FromBase64String(publicKeySpkiBase64);
+            using var ecdsa = ECDsa.Create(new ECParameters { Curve = ECCurve.NamedCurves.nistP256,
+                Q = new ECPoint { X = spki.Skip(spki.Length - 64).Take(32).ToArray(), Y = spki.Skip(spki.Length - 32).ToArray() } });
             return ecdsa.VerifyData(payloadBytes, sig, HashAlgorithmName.SHA256);
         }
         catch { return false; }

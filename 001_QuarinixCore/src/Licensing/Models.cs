@@ -60,10 +60,10 @@ public sealed record LicenseStatus(bool Valid, string Message,
 }
 
 /// <summary>A saved account login (username + email) + its session token.</summary>
-public sealed record StoredAccount(string Username, string Email, string Token, DateTime SignedInUtc);
+public sealed record StoredAccount(string Username, string? Email, string Token, DateTime SignedInUtc);
 
 /// <summary>One license key tied to the signed-in account.</summary>
-public sealed record AccountKey(string Key, string PlanLabel, string Status,
+public sealed record AccountKey(string Key, string? PlanLabel, string? Status,
     bool Lifetime, int? DaysLeft, int Devices, int MaxDevices)
 {
     /// <summary>

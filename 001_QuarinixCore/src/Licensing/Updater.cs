@@ -72,12 +72,12 @@ public sealed class Updater
 
             return new UpdateCheck(
                 Ok:        true,
-                UpdateAvailable: behind,
+                Available: behind,
                 Installed: InstalledVersion,
                 Latest:    payload.Version,
                 Notes:     payload.Notes,
                 Notice:    payload.Notice,
-                Force:     payload.ForceUpdate,
+                Forced:    payload.ForceUpdate,
                 Installer: payload.Installer,
                 Message:   behind
                     ? $"Quarinix Boost {payload.Version} is out. You are on {InstalledVersion}."
@@ -91,8 +91,8 @@ public sealed class Updater
     }
 
     private UpdateCheck Fail(string message) =>
-        new(Ok: false, UpdateAvailable: false, Installed: InstalledVersion, Latest: null,
-            Notes: null, Notice: null, Force: false, Installer: null, Message: message);
+        new(Ok: false, Available: false, Installed: InstalledVersion, Latest: null,
+            Notes: null, Notice: null, Forced: false, Installer: null, Message: message);
 
     /// <summary>Strictly newer, comparing <c>Major.Minor.Patch.Build</c>.</summary>
     internal static bool IsNewer(string candidate, string installed)
@@ -146,8 +146,8 @@ public sealed class Updater
             // Both streams are disposed at the end of this block, so the file is flushed and
             // closed before the hash below reads it back. Hashing inside the block could read a
             // partial file.
-            await using (var source = await response.Content.ReadAsStreamAsync(ct))
-            await using (var file = File.Create(target))
+            using (var source = await response.Content.ReadAsStreamAsync(ct))
+            using (var file = File.Create(target))
             {
                 var buffer = new byte[128 * 1024];
 
@@ -190,7 +190,7 @@ public sealed class Updater
 
     private static async Task<string> HashAsync(string path, CancellationToken ct)
     {
-        await using var stream = File.OpenRead(path);
+        using var stream = File.OpenRead(path);
         var hash = await SHA256.HashDataAsync(stream, ct);
         // The result is 64 lowercase hex characters, the form both comparisons above expect.
         return Convert.ToHexString(hash).ToLowerInvariant();

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Quarinix.Core.Interfaces;
 
 namespace Quarinix.Core.State;
 

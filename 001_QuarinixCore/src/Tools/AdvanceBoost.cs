@@ -34,7 +34,7 @@ public sealed record AdvanceReport(
     List<AdvanceStage> Stages,
     List<TweakResult>  Results,
     string           Headline,
-    string           RestorePointNote);
+    string?          RestorePointNote);
 
 /// <summary>
 /// The Advanced page's single "make this machine go" action: one run that measures the machine, does

@@ -1,4 +1,3 @@
-using Quarinix.Core.Admin;
 
 namespace Quarinix.Core.Tools;
 

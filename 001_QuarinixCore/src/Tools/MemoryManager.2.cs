@@ -102,7 +102,7 @@ public static class MemoryManager
 
             // A zero buffer length and null pointers mean the previous privilege state is not
             // captured.
-            if (!AdjustTokenPrivileges(token, false, ref privileges, 0, nint.Zero, nint.Zero))
+            if (!AdjustTokenPrivileges(token, false, ref privileges, 0, IntPtr.Zero, IntPtr.Zero))
             {
                 return false;
             }
@@ -127,10 +127,10 @@ public static class MemoryManager
         // bytes: 262,144 pages × 4,096 / 1,048,576 = 1,024 MB.
         if (GetPerformanceInfo(out var info, (uint)Marshal.SizeOf<PERFORMANCE_INFORMATION>()))
         {
-            var pageSize = info.PageSize.ToInt64();
-            committed = info.CommitTotal.ToInt64() * pageSize / (1024 * 1024);
-            commitLimit = info.CommitLimit.ToInt64() * pageSize / (1024 * 1024);
-            systemCache = info.SystemCache.ToInt64() * pageSize / (1024 * 1024);
+            var pageSize = (long)info.PageSize;
+            committed = (long)info.CommitTotal * pageSize / (1024 * 1024);
+            commitLimit = (long)info.CommitLimit * pageSize / (1024 * 1024);
+            systemCache = (long)info.SystemCache * pageSize / (1024 * 1024);
         }
 
         return new MemorySnapshot(summary.RamTotalMb, summary.RamAvailableMb, committed, commitLimit, systemCache);

@@ -189,7 +189,7 @@ internal static class NetTools
 
             var rest = m.Groups[2].Value.Trim();
             // tracert prints three probe times per hop, or * when the hop stayed silent.
-            var times = Regex.Matches(rest, @"(\d+)\s*ms").Select(x => double.Parse(x.Groups[1].Value)).ToList();
+            var times = Regex.Matches(rest, @"(\d+)\s*ms").Cast<Match>().Select(x => double.Parse(x.Groups[1].Value)).ToList();
             // The address is whatever token comes last on the line. The "ms" check below drops it
             // when that token is a time.
             var addr = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? "";

@@ -1,4 +1,3 @@
-using Quarinix.Core.Tuning;
 
 namespace Quarinix.Core.Tools;
 

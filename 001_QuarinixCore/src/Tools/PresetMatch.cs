@@ -4,4 +4,4 @@ namespace Quarinix.Core.Tools;
 public sealed record PresetMatch(
     GamePreset Preset,
     bool Installed,
-    string FoundAt);
+    string? FoundAt);

@@ -122,7 +122,7 @@ public static class ProcessBooster
         var h = OpenProcess(PROCESS_SET_INFORMATION, false, pid);
         // A zero handle means the open was refused or the process is gone. There is nothing to
         // close, so return before the finally.
-        if (h == nint.Zero) return false;
+        if (h == IntPtr.Zero) return false;
         try
         {
             var state = new PROCESS_POWER_THROTTLING_STATE

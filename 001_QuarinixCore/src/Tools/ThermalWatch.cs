@@ -73,7 +73,7 @@ public static class ThermalWatch
         try
         {
             int status = CallNtPowerInformation(
-                ProcessorInformation, nint.Zero, 0, buffer, (uint)(size * cores));
+                ProcessorInformation, IntPtr.Zero, 0, buffer, (uint)(size * cores));
             // A non-zero status is a failure. The finally block still frees the buffer.
             if (status != 0) return null;
 

@@ -1,4 +1,3 @@
-using Quarinix.Core.Health;
 using Quarinix.Core.Win;
 
 namespace Quarinix.Core.Tools;

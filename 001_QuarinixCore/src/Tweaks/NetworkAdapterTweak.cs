@@ -91,8 +91,8 @@ public sealed class NetworkAdapterTweak : TweakBase
         var writes = Writes(ctx);
         if (writes.Count == 0)
             return Task.FromResult(new TweakState(
-                Enabled: true,
-                Summary: "No adjustable settings on this adapter",
+                Optimal: true,
+                Current: "No adjustable settings on this adapter",
                 Detail: "Your network driver does not expose interrupt moderation or power saving through the registry"));
 
         // With at least one write to check, detection falls back to the base behaviour over the
