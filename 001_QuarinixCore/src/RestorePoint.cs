@@ -20,7 +20,8 @@ public static class RestorePoint
                 @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\SystemRestore",
                 "SystemRestorePointCreationFrequency", Microsoft.Win32.RegistryValueKind.DWord, 0u); } catch { }
 
-        var drive = System.IO.Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\";
+        // net48 throws on an empty path where .NET 8 returns null, so an empty one is passed as null.
+        var drive = System.IO.Path.GetPathRoot(Environment.SystemDirectory is "" ? null : Environment.SystemDirectory) ?? "C:\\";
         // This result is not checked; if restore stays off, Checkpoint-Computer fails below and
         // reports it.
         await Shell.RunAsync("powershell.exe",
