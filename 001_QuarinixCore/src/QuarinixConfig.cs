@@ -26,6 +26,19 @@ public sealed class QuarinixConfig
     // Off by default: Discord is often a player's only voice channel, so closing it mid-call is unwelcome.
     public bool ReapChatApps { get; set; } = false;
 
+    /// <summary>The host the network tools (MTU, packet loss, route) measure.</summary>
+    public string NetworkTestHost { get; set; } = "1.1.1.1";
+
+    /// <summary>The resolvers the DNS race times, name → IP address, in the order listed.</summary>
+    public Dictionary<string, string> DnsServers { get; set; } = new()
+    {
+        ["Cloudflare"] = "1.1.1.1",
+        ["Google"] = "8.8.8.8",
+        ["Quad9"] = "9.9.9.9",
+        ["OpenDNS"] = "208.67.222.222",
+        ["AdGuard"] = "94.140.14.14",
+    };
+
     public const string LiveServerUrl = "https://www.gamebooster.example";
     private const string DevServerUrl = "http://localhost:8787";
 

@@ -127,6 +127,26 @@ HANDLE OpenProcess(uint32_t access, BOOL inherit, int32_t pid)
 
 BOOL CloseHandle(HANDLE h) { (void)h; OK(1); }
 
+/* Times in 100 ns units from /proc/<pid>/stat: utime and stime are fields 14 and 15. */
+BOOL GetProcessTimes(HANDLE h, uint64_t *creation, uint64_t *exit, uint64_t *kernel, uint64_t *user)
+{
+    char path[64], buf[1024];
+    unsigned long long ut = 0, st = 0;
+    FILE *f;
+    snprintf(path, sizeof path, "/proc/%d/stat", (int)h);
+    if (!(f = fopen(path, "r"))) { errno = 6; return 0; }   /* ERROR_INVALID_HANDLE */
+    size_t n = fread(buf, 1, sizeof buf - 1, f);
+    fclose(f);
+    buf[n] = 0;
+    char *p = strrchr(buf, ')');
+    if (!p || sscanf(p + 2, "%*c %*d %*d %*d %*d %*d %*u %*u %*u %*u %*u %llu %llu", &ut, &st) != 2) { errno = 6; return 0; }
+    uint64_t scale = 10000000ULL / (uint64_t)sysconf(_SC_CLK_TCK);
+    *creation = *exit = 0;
+    *kernel = st * scale;
+    *user = ut * scale;
+    OK(1);
+}
+
 BOOL SetProcessInformation(HANDLE process, int32_t infoClass, void *info, uint32_t size)
 {
     (void)process; (void)infoClass; (void)info; (void)size;

@@ -21,7 +21,17 @@ static class TestEnv
             Directory.CreateDirectory(dir);
             Environment.SetEnvironmentVariable(name, dir);
         }
+        // The network tools measure this machine only: a loopback host, and a resolver the DNS
+        // tests answer themselves.
+        new QuarinixConfig
+        {
+            NetworkTestHost = "127.0.0.1",
+            DnsServers = new() { ["Local"] = LocalResolver },
+            ConfigVersion = 1,
+        }.Save();
     }
+
+    public const string LocalResolver = "127.0.0.2";
 
     /// <summary>A fresh folder of the test's own.</summary>
     public static string NewDir(string name)

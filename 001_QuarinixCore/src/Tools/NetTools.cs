@@ -7,7 +7,7 @@ namespace Quarinix.Core.Tools;
 /// <summary>Read-only network diagnostics. None of these change the machine.</summary>
 internal static class NetTools
 {
-    private const string Target = "1.1.1.1";
+    private static string Target => QuarinixConfig.Load().NetworkTestHost;
 
     // ---- MTU finder ---------------------------------------------------------
 

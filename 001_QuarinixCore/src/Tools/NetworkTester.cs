@@ -109,15 +109,10 @@ public static class NetworkTester
 
     // --- DNS ------------------------------------------------------------------
 
-    /// <summary>Public resolvers worth comparing - which answers fastest for where the player is.</summary>
-    public static IReadOnlyList<(string Name, string Server)> DnsServers => new[]
-    {
-        ("Cloudflare", "1.1.1.1"),
-        ("Google", "8.8.8.8"),
-        ("Quad9", "9.9.9.9"),
-        ("OpenDNS", "208.67.222.222"),
-        ("AdGuard", "94.140.14.14"),
-    };
+    /// <summary>Public resolvers worth comparing - which answers fastest for where the player is.
+    /// The list is the config's <see cref="QuarinixConfig.DnsServers"/>.</summary>
+    public static IReadOnlyList<(string Name, string Server)> DnsServers =>
+        QuarinixConfig.Load().DnsServers.Select(kv => (kv.Key, kv.Value)).ToList();
 
     private static readonly string[] TestDomains =
         { "steamcommunity.com", "riotgames.com", "epicgames.com", "discord.com", "cloudflare.com" };
