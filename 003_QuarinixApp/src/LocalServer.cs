@@ -2,6 +2,7 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Quarinix.Core.Tools;
 
 namespace Quarinix.App;
 
@@ -11,7 +12,11 @@ namespace Quarinix.App;
 /// </summary>
 sealed partial class LocalServer
 {
-    static readonly JsonSerializerOptions J = new(JsonSerializerDefaults.Web) { Converters = { new JsonStringEnumConverter() } };
+    static readonly JsonSerializerOptions J = new(JsonSerializerDefaults.Web)
+    {
+        Converters = { new JsonStringEnumConverter() },
+        NumberHandling = JsonNumberHandling.AllowReadingFromString | JsonNumberHandling.AllowNamedFloatingPointLiterals,
+    };
     static readonly Dictionary<string, string> Types = new(StringComparer.OrdinalIgnoreCase)
     {
         [".html"] = "text/html; charset=utf-8", [".js"] = "text/javascript; charset=utf-8", [".css"] = "text/css; charset=utf-8",
@@ -28,6 +33,8 @@ sealed partial class LocalServer
         _publicDir = Path.GetFullPath(publicDir);
         _assetsDir = Path.GetFullPath(assetsDir);
         _quit = quit; _show = show; _browse = browse;
+        _autoTune = new AutoTune(_engine);
+        _advance = new AdvanceBoost(_engine);
     }
 
     public void Start(int port)
@@ -35,10 +42,13 @@ sealed partial class LocalServer
         _listener.Prefixes.Add($"http://localhost:{port}/");
         _listener.Start();
         Task.Run(ListenAsync);
+        _ = Task.Run(StartAutoIfAskedAsync);
     }
 
     public void Stop()
     {
+        _watchdog?.Stop();
+        _session.Stop();
         try { _listener.Stop(); _listener.Close(); } catch { }
     }
 

@@ -23,9 +23,16 @@ csv.WriteLine("Application,ProcessID,TimeInSeconds,MsBetweenPresents");
 var clock = Stopwatch.StartNew();
 var frame = TimeSpan.FromSeconds(1 / fps);
 var last = clock.Elapsed;
+var lookedAt = TimeSpan.FromSeconds(-1);
+Process? target = null;
 while (clock.Elapsed.TotalSeconds < seconds)
 {
-    var target = Process.GetProcessesByName(name).FirstOrDefault();
+    // The process list is read twice a second, not every frame, so the lookup does not pace the loop.
+    if (clock.Elapsed - lookedAt > TimeSpan.FromMilliseconds(500))
+    {
+        target = Process.GetProcessesByName(name).FirstOrDefault();
+        lookedAt = clock.Elapsed;
+    }
     if (target is null)
     {
         Thread.Sleep(100);

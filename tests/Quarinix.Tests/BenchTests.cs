@@ -114,11 +114,12 @@ public class BenchTests : IDisposable
     public async Task The_session_report_shows_both_captures_and_the_gain()
     {
         var engine = TestEnv.Engine();
+        Environment.SetEnvironmentVariable("PRESENTMON_STANDIN_FPS", "60");
         var (before, _) = await new PresentMonBench().CaptureAsync("racer.exe", 1, "before");
         try
         {
             var boost = await engine.BoostAsync(BoostProfile.Safe, _info, createRestorePoint: false);
-            Environment.SetEnvironmentVariable("PRESENTMON_STANDIN_FPS", "200");
+            Environment.SetEnvironmentVariable("PRESENTMON_STANDIN_FPS", "144");
             var (after, _) = await new PresentMonBench().CaptureAsync("racer.exe", 1, "after");
             var html = SessionReport.Build(boost, before, after, boost.Results.Select(r => (r.TweakId, r.Message, r.Status.ToString())).ToList());
 
