@@ -263,7 +263,8 @@ sealed partial class LocalServer
                 var profiled = GameCache.Find(query["game"] ?? throw new ArgumentException("Pass ?game=<id>.")) ?? throw new ArgumentException("No game matched that id.");
                 return (200, new { profile = GameProfileStore.For(profiled), configured = GameProfileStore.IsConfigured(profiled.Id) });
             case "/api/profile" when post:
-                return (200, GameProfileStore.Save(args.Deserialize<GameProfile>(J) ?? throw new ArgumentException("Send a game profile.")));
+                var sent = args.ValueKind == JsonValueKind.Object ? args.Deserialize<GameProfile>(J) : null;
+                return (200, GameProfileStore.Save(sent is { GameId.Length: > 0 } ? sent : throw new ArgumentException("Send a game profile with its gameId.")));
             case "/api/profile/forget" when post:
                 return (200, new { ok = GameProfileStore.Forget(Str(args, "gameId")) });
 
