@@ -177,4 +177,19 @@ public static class Toolbox
         // text directly or test for an empty string when nothing came back.
         return r.StdOut.Trim();
     }
+
+    /// <summary>
+    /// ConvertTo-Json writes a bare value when one item answers and an array when several do, so
+    /// both shapes are read. Empty or malformed output gives an empty list.
+    /// </summary>
+    internal static List<T> CimList<T>(string raw)
+    {
+        try
+        {
+            return raw.StartsWith('[') ? System.Text.Json.JsonSerializer.Deserialize<List<T>>(raw) ?? new()
+                : raw.Length > 0 ? new() { System.Text.Json.JsonSerializer.Deserialize<T>(raw)! }
+                : new();
+        }
+        catch { return new(); }
+    }
 }
