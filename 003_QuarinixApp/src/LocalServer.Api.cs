@@ -90,8 +90,8 @@ sealed partial class LocalServer
                 {
                     if (OptStr(args, "language") is { } lang) Config.Language = TweakText.Normalize(lang);
                     if (OptStr(args, "profile") is { } profile) Config.Profile = TweakRegistry.ParseProfile(profile).ToString().ToLowerInvariant();
-                    if (Opt(args, "autoBoostOnGameStart") is { } auto) Config.AutoBoostOnGameStart = auto.GetBoolean();
-                    if (Opt(args, "reapChatApps") is { } chat) Config.ReapChatApps = chat.GetBoolean();
+                    if (Opt(args, "autoBoostOnGameStart") is not null) Config.AutoBoostOnGameStart = Bool(args, "autoBoostOnGameStart");
+                    if (Opt(args, "reapChatApps") is not null) Config.ReapChatApps = Bool(args, "reapChatApps");
                     if (Opt(args, "extraReap") is not null) Config.ExtraReap = Strs(args, "extraReap");
                     if (Opt(args, "neverReap") is not null) Config.NeverReap = Strs(args, "neverReap");
                     Config.Save();

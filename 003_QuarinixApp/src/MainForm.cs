@@ -34,6 +34,7 @@ public class MainForm : Form
     LocalServer? _server;
     bool _exiting;
     bool _toldAboutTray;
+    bool _initStarted;   // Load can come again when the handle is recreated; InitAsync runs once
     string _contentRoot = "";
     string _publicDir = "";
     string _assetsDir = "";
@@ -73,7 +74,7 @@ public class MainForm : Form
         TrySetIcon();
         BuildTray();
 
-        Load += async (_, __) => await InitAsync();
+        Load += async (_, __) => { if (_initStarted) return; _initStarted = true; await InitAsync(); };
         FormClosing += (_, e) =>
         {
             // The X button hides the window to the tray instead of exiting; only QuitForReal
@@ -128,8 +129,9 @@ public class MainForm : Form
 
     void HideToTray()
     {
-        Hide();
+        // ShowInTaskbar recreates the handle; set before Hide, so the hidden window stays unmapped.
         ShowInTaskbar = false;
+        Hide();
         // The balloon is shown only on the first hide in each run.
         if (_toldAboutTray) return;
         _toldAboutTray = true;

@@ -94,6 +94,7 @@ public class AppServerTests : IDisposable
         Assert.Equal(HttpStatusCode.BadRequest, (await Call("POST", "/api/memory/free", "{\"what\":\"everything\"}")).Status);
         Assert.Equal(HttpStatusCode.BadRequest, (await Call("POST", "/api/games/add", "{\"path\":\"/no/such.exe\"}")).Status);
         Assert.Equal(HttpStatusCode.BadRequest, (await Call("POST", "/api/cache/clean", "{\"ids\":\"all\"}")).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Call("POST", "/api/config", "{\"autoBoostOnGameStart\":\"maybe\"}")).Status);
     }
 
     [Fact]
