@@ -54,6 +54,8 @@ public class CliTests
         var help = await Main("help");
         Assert.Equal(0, help.Code);
         Assert.Contains("quarinix games add", help.Output);
+        foreach (var flag in new[] { "--help", "-h" })
+            Assert.Equal((0, help.Output), await Main(flag));
 
         var unknown = await Main("frobnicate");
         Assert.Equal(1, unknown.Code);
@@ -136,6 +138,8 @@ public class CliTests
             var added = await Main("games", "add", exe);
             Assert.Contains("Selected: mygame", added.Output);
             Assert.Contains("► [", (await Main("games")).Output.Split('\n').First(l => l.Contains("mygame")));
+            Assert.Contains("mygame", (await Main("games", "rescan")).Output);
+            Assert.Equal(0, (await Main("games", "use", "mygame")).Code);
 
             var noPath = await Main("games", "add");
             Assert.Equal(1, noPath.Code);
@@ -238,8 +242,9 @@ public class CliTests
         SteamLibrary();
         try
         {
-            // 9 and Enter, then 6 (rescan and list), 1 and Enter, then 0.
-            var output = await Capture(() => Menu.RunAsync(new Commands()), "9\n\n6\n1\n\n0\n");
+            // 9 and Enter, then 6 (rescan and list; games added by hand stay ahead), its number and Enter, then 0.
+            var number = GameCache.Get(forceRescan: true).FindIndex(g => g.Id == "steam-4242") + 1;
+            var output = await Capture(() => Menu.RunAsync(new Commands()), $"9\n\n6\n{number}\n\n0\n");
 
             Assert.Contains("[vbs-off]", output);
             Assert.Contains("Selected: Space Golf", output);

@@ -33,7 +33,9 @@ public static class GameCache
                 if (live.Count > 0) return live;
             }
         }
-        var games = GameScanner.ScanAll();
+        // A rescan cannot find games added by hand, so those whose exe still exists are kept.
+        var manual = Read()?.Games.Where(g => g.Store == GameStore.Manual && g.Exists).ToList() ?? new List<GameInfo>();
+        var games = manual.Concat(GameScanner.ScanAll().Where(s => !manual.Any(m => string.Equals(m.ExePath, s.ExePath, StringComparison.OrdinalIgnoreCase)))).ToList();
         Write(new CacheFile(DateTime.Now, games));
         return games;
     }
