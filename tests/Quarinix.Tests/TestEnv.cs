@@ -6,15 +6,24 @@ namespace Quarinix.Tests;
 
 /// <summary>
 /// Runs before any test: the tests get their own HOME, XDG_DATA_HOME and TMPDIR, so the user's
-/// config, licence, HKCU registry and temp folder are never touched.
+/// config, licence, HKCU registry and temp folder are never touched. The machine-wide folder
+/// (AppPaths.ProgramData) is the real one: it is copied first and put back when the run ends.
 /// </summary>
 static class TestEnv
 {
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "quarinix-tests-" + System.Diagnostics.Process.GetCurrentProcess().Id);
 
+    // Read before AppPaths is first touched, which creates the folder.
+    static readonly string ProgramData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Quarinix");
+    static readonly string Saved = Path.Combine(Root, "programdata-before");
+    static int _ended;
+
     [ModuleInitializer]
     internal static void Init()
     {
+        if (Directory.Exists(ProgramData)) Copy(ProgramData, Saved);
+        AppDomain.CurrentDomain.DomainUnload += (_, __) => End();
+        AppDomain.CurrentDomain.ProcessExit += (_, __) => End();
         foreach (var (name, sub) in new[] { ("HOME", "home"), ("XDG_DATA_HOME", "data"), ("TMPDIR", "tmp") })
         {
             var dir = Path.Combine(Root, sub);
@@ -29,6 +38,24 @@ static class TestEnv
             DnsServers = new() { ["Local"] = LocalResolver },
             ConfigVersion = 1,
         }.Save();
+    }
+
+    /// <summary>Puts the machine-wide folder back as it was and removes the tests' own root.</summary>
+    static void End()
+    {
+        if (Interlocked.Exchange(ref _ended, 1) == 1) return;
+        if (Directory.Exists(ProgramData)) Directory.Delete(ProgramData, true);
+        if (Directory.Exists(Saved)) Copy(Saved, ProgramData);
+        try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+
+    static void Copy(string from, string to)
+    {
+        Directory.CreateDirectory(to);
+        foreach (var dir in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
+            Directory.CreateDirectory(to + dir.Substring(from.Length));
+        foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            File.Copy(file, to + file.Substring(from.Length));
     }
 
     public const string LocalResolver = "127.0.0.2";
