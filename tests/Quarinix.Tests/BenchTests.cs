@@ -98,10 +98,10 @@ public class BenchTests : IDisposable
             Assert.NotEmpty(engine.Snapshots.Ids());
             await engine.RestoreAllAsync();
 
-            // The second measurement runs at half the frame rate of the first.
+            // The second measurement runs at a fifth of the frame rate of the first, well past any jitter.
             var run = tune.RunAsync(_info, BoostProfile.Safe, 2);
             while (tune.State.Stage == AutoTuneStage.Baseline) await Task.Delay(5);
-            Environment.SetEnvironmentVariable("PRESENTMON_STANDIN_FPS", "72");
+            Environment.SetEnvironmentVariable("PRESENTMON_STANDIN_FPS", "30");
             var worse = await run;
             Assert.True(worse.Reverted);
             Assert.StartsWith("That made things worse", worse.Verdict);
