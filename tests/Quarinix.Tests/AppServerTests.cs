@@ -146,6 +146,21 @@ public class AppServerTests : IDisposable
     }
 
     [Fact]
+    public async Task A_profile_file_that_cannot_be_read_is_left_as_it_is_when_a_profile_is_saved()
+    {
+        var file = Path.Combine(AppPaths.UserData, "game-profiles.json");
+        const string HalfWritten = "{\"manual-other\":{\"gameId\":\"manual-other\",\"profile\":\"Competitive\"},\"manual-x\":{\"gam";
+        File.WriteAllText(file, HalfWritten);
+        try
+        {
+            var (status, _) = await Call("POST", "/api/profile", "{\"gameId\":\"manual-kart\",\"gameName\":\"Kart\",\"profile\":\"Safe\"}");
+            Assert.Equal(HttpStatusCode.InternalServerError, status);
+            Assert.Equal(HalfWritten, File.ReadAllText(file));
+        }
+        finally { File.Delete(file); }
+    }
+
+    [Fact]
     public async Task The_update_check_asks_the_configured_server()
     {
         var installers = TestEnv.NewDir("app-installers");

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.Win32;
@@ -104,6 +105,58 @@ public class ToolTests
             run.DeleteValue("QuarinixTestApp", false);
         }
         Assert.Equal(HealthLevel.Good, (await Run("pending-reboot")).Level);
+    }
+
+    [Fact]
+    public async Task Driver_dates_are_read_month_first_whatever_the_regional_format()
+    {
+        const string GpuClass = @"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}";
+        using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        bool existed;
+        using (var found = hklm.OpenSubKey(GpuClass)) existed = found is not null;
+        var date = DateTime.Today.AddDays(-40);
+        while (date.Day < 13) date = date.AddDays(-1);   // a day-first reading cannot parse it
+        using (var gpu = hklm.CreateSubKey(GpuClass + @"\0000")!)
+        {
+            gpu.SetValue("DriverDesc", "Test GPU");
+            gpu.SetValue("ProviderName", "TestVendor");
+            gpu.SetValue("DriverDate", $"{date.Month}-{date.Day}-{date.Year}");
+        }
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+        try
+        {
+            var row = (await Run("driver-audit")).Rows.Single(r => r.Label == "Graphics: Test GPU");
+            Assert.Equal($"TestVendor · {date:MMM yyyy} (1 months old)", row.Note);
+            Assert.Equal(HealthLevel.Good, HealthCheck.Run().Single(i => i.Id == "driver").Level);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+            hklm.DeleteSubKeyTree(existed ? GpuClass + @"\0000" : GpuClass, false);
+        }
+    }
+
+    [Fact]
+    public void Input_lab_reads_the_shortcut_bit_of_the_accessibility_flags()
+    {
+        var keys = new[] { (@"StickyKeys", "506"), (@"Keyboard Response", "122"), (@"ToggleKeys", "58") };
+        using var hkcu = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
+        Assert.Equal("Armed", InputLab.Read().Settings.Single(s => s.Id == "accessibility").Value);
+        try
+        {
+            // What Windows stores once the user turns each shortcut off: still available, hotkey inactive.
+            foreach (var (name, flags) in keys)
+                using (var k = hkcu.CreateSubKey(@"Control Panel\Accessibility\" + name)!) k.SetValue("Flags", flags);
+            var report = InputLab.Read();
+            Assert.Equal("Disarmed", report.Settings.Single(s => s.Id == "accessibility").Value);
+            Assert.DoesNotContain(report.Findings, f => f.Id == "accessibility");
+        }
+        finally
+        {
+            foreach (var (name, _) in keys)
+                using (var k = hkcu.OpenSubKey(@"Control Panel\Accessibility\" + name, true)) k?.DeleteValue("Flags", false);
+        }
     }
 
     [Fact]

@@ -38,16 +38,16 @@ public static class GameProfileStore
 
     private static string File_ => Path.Combine(AppPaths.UserData, "game-profiles.json");
 
-    public static Dictionary<string, GameProfile> LoadAll()
+    public static Dictionary<string, GameProfile> LoadAll(bool forWrite = false)
     {
         try
         {
             if (!System.IO.File.Exists(File_)) return new();
-            // Any read or parse failure gives an empty set, and the next Save then writes from
-            // that empty set.
+            // Any read or parse failure gives an empty set, except for Save, which must not write
+            // that empty set over every other game's profile.
             return JsonSerializer.Deserialize<Dictionary<string, GameProfile>>(System.IO.File.ReadAllText(File_), J) ?? new();
         }
-        catch { return new(); }
+        catch when (!forWrite) { return new(); }
     }
 
     /// <summary>
@@ -59,15 +59,13 @@ public static class GameProfileStore
 
     public static bool IsConfigured(string gameId) => LoadAll().ContainsKey(gameId);
 
-    /// <summary>Persists the profile and returns what was actually stored.</summary>
+    /// <summary>Persists the profile and returns what was actually stored; a failed read or write throws.</summary>
     public static GameProfile Save(GameProfile profile)
     {
-        var all = LoadAll();
+        var all = LoadAll(forWrite: true);
         var stamped = profile with { UpdatedAt = DateTime.Now };
         all[profile.GameId] = stamped;
-        // A failed write is ignored, so the returned profile may not be on disk.
-        try { System.IO.File.WriteAllText(File_, JsonSerializer.Serialize(all, J)); }
-        catch { }
+        System.IO.File.WriteAllText(File_, JsonSerializer.Serialize(all, J));
         return stamped;
     }
 

@@ -108,8 +108,8 @@ internal static class HardwareTools
                 "expose per-module information.", null));
 
         rows.Add(new ToolRow("Total installed", $"{total:0} GB · {count} module(s)",
-            count == 1 ? "Single channel — half the bandwidth of two matched sticks." : "Dual channel or better.",
-            count == 1 ? "bad" : "good"));
+            count == 1 ? "Single channel — half the bandwidth of two matched sticks." : count == 0 ? null : "Dual channel or better.",
+            count == 1 ? "bad" : count == 0 ? "" : "good"));
 
         // The summary keys off running, not count, because modules can be listed without any
         // speed.
@@ -349,10 +349,12 @@ internal static class HardwareTools
                 // Any provider containing "Microsoft" is treated as Windows' own driver, whatever
                 // the device.
                 var inBox = prov.Contains("Microsoft", StringComparison.OrdinalIgnoreCase);
-                // Parsed with the current culture. An unreadable or missing date leaves null, and
-                // the row then shows the provider without an age.
-                DateTime? date = DateTime.TryParse(
-                    Win.RegistryHelper.ReadString(Win.RegRoot.HKLM, key, "DriverDate"), out var d) ? d : null;
+                // Stored as month-day-year text whatever the regional format, so it is parsed as
+                // exactly that. An unreadable or missing date leaves null, and the row then shows
+                // the provider without an age.
+                DateTime? date = DateTime.TryParseExact(
+                    Win.RegistryHelper.ReadString(Win.RegRoot.HKLM, key, "DriverDate"), "M-d-yyyy",
+                    System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d) ? d : null;
                 found.Add((name, ver, date, prov, inBox));
             }
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Quarinix.Core.Hardware;
 using Quarinix.Core.Win;
 
@@ -46,8 +47,9 @@ public static class HealthCheck
 
             var dateStr = RegistryHelper.ReadString(RegRoot.HKLM, path, "DriverDate");
             var ver = RegistryHelper.ReadString(RegRoot.HKLM, path, "DriverVersion") ?? "";
-            // An unparseable date still reports the adapter, but at Info level with no age.
-            if (!DateTime.TryParse(dateStr, out var date))
+            // Stored as month-day-year text whatever the regional format. An unparseable date
+            // still reports the adapter, but at Info level with no age.
+            if (!DateTime.TryParseExact(dateStr, "M-d-yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date))
                 return new HealthItem("driver", HealthLevel.Info, "GPU driver", $"{name} · driver {ver}");
 
             // A month is taken as 30 days. 200 days old is 6 months (Good), 210 is 7 (Warning) and

@@ -136,7 +136,7 @@ public static class InputLab
         // Sticky / Filter Keys interrupt a match with a modal prompt, and the shortcut is the
         // thing you press while playing. This is a genuine reason to leave them off.
         var stickyHotkey  = ArmedHotkey(@"Control Panel\Accessibility\StickyKeys", 510);
-        // Each fallback has the 2 bit set, so a missing Flags value reads as armed.
+        // Each fallback has the 4 bit (shortcut active) set, so a missing Flags value reads as armed.
         var filterHotkey  = ArmedHotkey(@"Control Panel\Accessibility\Keyboard Response", 126);
         var toggleHotkey  = ArmedHotkey(@"Control Panel\Accessibility\ToggleKeys", 62);
         // If any one of the three shortcuts is armed, the whole prompt row is marked armed.
@@ -176,5 +176,5 @@ public static class InputLab
     }
 
     private static bool ArmedHotkey(string path, int fallback)
-        => (NumberAt(RegRoot.HKCU, path, "Flags", fallback) & 2) != 0;
+        => (NumberAt(RegRoot.HKCU, path, "Flags", fallback) & 4) != 0;
 }

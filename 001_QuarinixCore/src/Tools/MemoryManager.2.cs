@@ -174,9 +174,10 @@ public static class MemoryManager
             return new MemoryAction(id, false, 0, "Windows refused the privilege this needs.");
         }
 
-        // Freed memory is the rise in available MB across the call. Other processes allocating or
-        // releasing in the gap move this figure, and a drop is clamped to 0.
-        var before = Sample().AvailableMb;
+        // Freed memory is the rise in available MB across the call. Standby pages already count
+        // as available, so a standby purge is measured by the fall in cached MB instead. Other
+        // processes allocating or releasing in the gap move these figures, and a drop is clamped to 0.
+        var before = Sample();
         var value = command;
 
         // The length 4 is the size of the int command. A nonzero NTSTATUS is reported in hex as
@@ -189,7 +190,10 @@ public static class MemoryManager
 
         // Give the standby pages a moment to actually land on the free list before measuring.
         Thread.Sleep(400);
-        var freed = Math.Max(0, Sample().AvailableMb - before);
+        var after = Sample();
+        var freed = Math.Max(0, command == MemoryPurgeStandbyList
+            ? before.CachedMb - after.CachedMb
+            : after.AvailableMb - before.AvailableMb);
         return new MemoryAction(id, true, freed, freed > 0 ? $"{success}: {freed} MB" : $"{success.TrimEnd('.')}: nothing was being held back.");
     }
 
