@@ -63,8 +63,9 @@ public sealed class GameWatchdog : IDisposable
             try { await Task.Delay(_interval, ct); }
             catch (OperationCanceledException) { break; }
         }
-        // Stopping while a game is running still hands back its session-only tweaks.
-        if (_running is not null) await EndSession(_running);
+        // Stopping while a game is running still hands back its session-only tweaks, and forgets
+        // the game, so a later Start boosts it again if it is still running.
+        if (_running is { } ended) { _running = null; await EndSession(ended); }
     }
 
     private async Task Tick(CancellationToken ct)

@@ -114,9 +114,9 @@ public sealed class AutoTune
             bool reverted = false;
             string verdict;
 
-            // Both figures must fall to -2% or below before anything is undone; an average of -3.0
-            // with a 1% low of +1.0 is kept and lands in the no-difference branch.
-            if (avg <= RegressionPercent && low <= RegressionPercent)
+            // An average that falls to -2% or below is undone unless the 1% low gained at least
+            // 2%; an average of -3.0 with a 1% low of +1.0 is a regression.
+            if (avg <= RegressionPercent && low < NoiseFloorPercent)
             {
                 await _engine.RestoreAllAsync();
                 reverted = true;

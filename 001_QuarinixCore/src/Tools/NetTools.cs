@@ -21,8 +21,8 @@ internal static class NetTools
         var high = 1472; // 1500 minus 20 IP minus 8 ICMP
         var best = 0;
 
-        // Each probe can wait up to 2 s, so cancelling stops the search early. If no probe has
-        // passed by then, best is still 0 and the result reads as "no reply".
+        // Each probe can wait up to 2 s, so cancelling stops the search early, and a search cut
+        // short reports nothing rather than its partial bound.
         while (low <= high && !ct.IsCancellationRequested)
         {
             // The 273-value range from 1200 to 1472 needs at most 9 probes. A pass moves the lower
@@ -31,6 +31,7 @@ internal static class NetTools
             if (await FitsAsync(mid, ct)) { best = mid; low = mid + 1; }
             else high = mid - 1;
         }
+        ct.ThrowIfCancellationRequested();
 
         var rows = new List<ToolRow>();
         var findings = new List<HealthItem>();
@@ -190,8 +191,8 @@ internal static class NetTools
             var rest = m.Groups[2].Value.Trim();
             // tracert prints three probe times per hop, or * when the hop stayed silent.
             var times = Regex.Matches(rest, @"(\d+)\s*ms").Cast<Match>().Select(x => double.Parse(x.Groups[1].Value)).ToList();
-            // The address is whatever token comes last on the line. The "ms" check below drops it
-            // when that token is a time.
+            // The address is whatever token comes last on the line. The check below drops it when
+            // that token is not an IP address, such as a time or the end of "Request timed out.".
             var addr = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? "";
 
             // The fastest of the three probes is used, so one delayed probe does not make a hop
@@ -207,7 +208,7 @@ internal static class NetTools
             // answered.
             if (ms > 0) previous = ms;
 
-            rows.Add(new ToolRow($"Hop {hop}", ms < 0 ? "no reply" : $"{ms:0} ms", addr.Length > 0 && addr != "ms" ? addr : null,
+            rows.Add(new ToolRow($"Hop {hop}", ms < 0 ? "no reply" : $"{ms:0} ms", System.Net.IPAddress.TryParse(addr, out _) ? addr : null,
                 delta > 60 ? "warn" : ms < 0 ? "" : "good"));
 
             if (delta > 60)
@@ -287,17 +288,19 @@ internal static class NetTools
         // "82%" parses to 82. Anything unparsable becomes -1, which leaves the signal row untagged
         // and skips the signal finding.
         int sig = int.TryParse(signal?.TrimEnd('%'), out var s) ? s : -1;
-        // Channels 1 to 14 are treated as 2.4 GHz and anything higher as 5 GHz. A value of -1
-        // means the channel is unknown.
+        // The band netsh reports wins. Without one, channels 1 to 14 are treated as 2.4 GHz and
+        // anything higher as 5 GHz. A value of -1 means the channel is unknown.
         int chan = int.TryParse(channel, out var c) ? c : -1;
+        var bandName = band ?? (chan > 14 ? "5 GHz" : chan > 0 ? "2.4 GHz" : "unknown");
+        var twoFour = bandName.StartsWith("2.4");
 
         var rows = new List<ToolRow>
         {
             new("Network", ssid ?? "unknown"),
             new("Signal", signal ?? "unknown", null, sig < 0 ? "" : sig >= 75 ? "good" : sig >= 55 ? "warn" : "bad"),
-            new("Band", band ?? (chan > 14 ? "5 GHz" : chan > 0 ? "2.4 GHz" : "unknown"),
-                chan > 0 && chan <= 14 ? "2.4 GHz is shared with every microwave and neighbour on the street." : null,
-                chan > 0 && chan <= 14 ? "warn" : "good"),
+            new("Band", bandName,
+                twoFour ? "2.4 GHz is shared with every microwave and neighbour on the street." : null,
+                twoFour ? "warn" : "good"),
             new("Channel", channel ?? "unknown"),
             new("Radio type", radio ?? "unknown"),
             new("Link rate", (rxRate ?? "?") + " / " + (txRate ?? "?") + " Mbps", "Receive / transmit."),
@@ -314,12 +317,12 @@ internal static class NetTools
         if (sig is >= 0 and < 60)
             findings.Add(new HealthItem("signal", HealthLevel.Warning, $"Signal is only {sig}%",
                 "Below about 60% the adapter starts dropping to slower, more robust rates and retransmitting more. Move closer to the router, or move the router."));
-        if (chan is > 0 and <= 14)
+        if (twoFour)
             findings.Add(new HealthItem("band", HealthLevel.Warning, "You are on the 2.4 GHz band",
                 "2.4 GHz reaches further and is shared with every other router, microwave and Bluetooth device nearby. If your router offers a 5 GHz or 6 GHz network, join that one instead — shorter range, far less interference."));
 
         return new ToolOutcome("wifi-quality", "Wi-Fi quality", HealthLevel.Warning,
-            $"Connected to {ssid ?? "a network"} at {signal ?? "unknown"} signal on {(chan > 14 ? "5 GHz" : "2.4 GHz")}.",
+            $"Connected to {ssid ?? "a network"} at {signal ?? "unknown"} signal on {(bandName == "unknown" ? "an unknown band" : bandName)}.",
             rows, findings);
     }
 

@@ -100,9 +100,10 @@ public sealed class NetworkSessionMonitor : IDisposable
         }
 
         _cts = new CancellationTokenSource();
-        // The target is captured here rather than read from _target, so the loop keeps pinging the
-        // host it started with.
-        _loop = Task.Run(() => LoopAsync(target, intervalMs, _cts.Token));
+        // The target and token are captured here rather than read from the fields, so the loop
+        // keeps pinging the host it started with and stops with its own session.
+        var token = _cts.Token;
+        _loop = Task.Run(() => LoopAsync(target, intervalMs, token));
     }
 
     private async Task LoopAsync(PingTarget target, int intervalMs, CancellationToken ct)
@@ -114,8 +115,8 @@ public sealed class NetworkSessionMonitor : IDisposable
                 // One echo at a time.
                 var r = await NetworkTester.PingAsync(target, count: 1, timeoutMs: 1200, ct);
                 // A lost ping is stored as 0 ms with Lost set. Statistics skip lost ticks, but the
-                // graph plots them as 0.
-                Record(r.Received > 0 ? r.AverageMs : 0, r.Received == 0);
+                // graph plots them as 0. A reply that lands after Stop belongs to no session.
+                lock (_lock) { if (!ct.IsCancellationRequested) Record(r.Received > 0 ? r.AverageMs : 0, r.Received == 0); }
             }
             catch (OperationCanceledException) { break; }
             catch (Exception ex)

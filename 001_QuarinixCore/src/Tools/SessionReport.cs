@@ -75,7 +75,7 @@ public static class SessionReport
     <div class="stat"><div class="n">{before!.AvgFps:0.0}</div><div class="l">avg FPS before</div></div>
     <div class="stat"><div class="n">{after!.AvgFps:0.0}</div><div class="l">avg FPS after</div></div>
     <div class="stat"><div class="n {cls}">{sign}{cmp.AvgGainPercent:0.0}%</div><div class="l">average</div></div>
-    <div class="stat"><div class="n {cls}">{(cmp.LowGainPercent >= 0 ? "+" : "")}{cmp.LowGainPercent:0.0}%</div><div class="l">1% low</div></div>
+    <div class="stat"><div class="n {(cmp.LowGainPercent >= 0 ? "up" : "down")}">{(cmp.LowGainPercent >= 0 ? "+" : "")}{cmp.LowGainPercent:0.0}%</div><div class="l">1% low</div></div>
   </div>
   <table style="margin-top:14px">
     <tr><th>Metric</th><th>Before</th><th>After</th></tr>

@@ -87,10 +87,11 @@ public sealed class BackgroundReaperTweak : TweakBase
     }
 
     /// <summary>
-    /// Example: " Chrome.exe " becomes "chrome"; ProcessName carries no ".exe", so targets are
-    /// compared in this form.
+    /// Example: " Chrome.exe " becomes "chrome" and "Battle.net" stays "battle.net"; ProcessName
+    /// carries no ".exe", so targets are compared in this form.
     /// </summary>
-    static string Norm(string s) => Path.GetFileNameWithoutExtension(s.Trim()).ToLowerInvariant();
+    static string Norm(string s) =>
+        (s.Trim() is var t && t.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? t[..^4] : t).ToLowerInvariant();
 
     /// <summary>Running processes that match a target, excluding the game we just boosted.</summary>
     List<Process> FindVictims(TweakContext ctx)
