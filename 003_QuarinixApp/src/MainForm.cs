@@ -323,7 +323,8 @@ public class MainForm : Form
             base.WndProc(ref m);                                  // let WebView2/HTMLs nc-areas first
             if ((int)m.Result == 1 /*HTCLIENT*/)
             {
-                int lp = m.LParam.ToInt32();
+                // Only the low 32 bits carry the point; on 64-bit the rest must not overflow.
+                int lp = unchecked((int)m.LParam.ToInt64());
                 // Low word / High word are SIGNED screen coords; taking each as a signed 16-bit value
                 // keeps points on monitors left of / above the primary correct.
                 var pt = PointToClient(new Point((short)(lp & 0xFFFF), (short)((lp >> 16) & 0xFFFF)));
