@@ -128,9 +128,11 @@ internal static class Program
                 using (var cts = new CancellationTokenSource())
                 {
                     // Ctrl+C cancels the token instead of ending the process, so WatchAsync can
-                    // return normally.
-                    Console.CancelKeyPress += (_, e) => { e.Cancel = true; cts.Cancel(); };
-                    await cmd.WatchAsync(wp, cts.Token);
+                    // return normally. The handler is removed with the token, so a later Ctrl+C ends as usual.
+                    ConsoleCancelEventHandler stop = (_, e) => { e.Cancel = true; cts.Cancel(); };
+                    Console.CancelKeyPress += stop;
+                    try { await cmd.WatchAsync(wp, cts.Token); }
+                    finally { Console.CancelKeyPress -= stop; }
                 }
                 return 0;
 
@@ -189,9 +191,10 @@ internal static class Program
 
         Ui.Warn("This command needs Administrator — opening an elevated window…");
         // Skip(1) drops the executable path. Arguments containing a space are re-quoted, so D:\My
-        // Games\x.exe arrives as one argument after the relaunch.
+        // Games\x.exe arrives as one argument after the relaunch; trailing backslashes are doubled
+        // so they do not escape the closing quote.
         var list = Environment.GetCommandLineArgs().Skip(1)
-            .Select(a => a.Contains(' ') ? "\"" + a + "\"" : a);
+            .Select(a => a.Contains(' ') ? "\"" + a + new string('\\', a.Length - a.TrimEnd('\\').Length) + "\"" : a);
         // --elevated is appended so the new window pauses before closing.
         if (Elevation.RelaunchAsAdmin(string.Join(" ", list) + " --elevated")) return true;
 
