@@ -140,7 +140,7 @@ public class ToolTests
     [Fact]
     public void Input_lab_reads_the_shortcut_bit_of_the_accessibility_flags()
     {
-        var keys = new[] { (@"StickyKeys", "506"), (@"Keyboard Response", "122"), (@"ToggleKeys", "58") };
+        var keys = new[] { ("StickyKeys", "506"), ("Keyboard Response", "122"), ("ToggleKeys", "58") };
         using var hkcu = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
         Assert.Equal("Armed", InputLab.Read().Settings.Single(s => s.Id == "accessibility").Value);
         try
