@@ -1,4 +1,3 @@
-
 namespace Quarinix.Core.Tools;
 
 /// <summary>One ping, timed.</summary>
