@@ -11,7 +11,7 @@ public static class GameCache
     /// The cache file lives in the shared ProgramData folder, so every user on the machine reads
     /// and writes the same list.
     /// </summary>
-    private static string File_ => Path.Combine(AppPaths.ProgramData, "games.json");
+    private static string FilePath => Path.Combine(AppPaths.ProgramData, "games.json");
     private static readonly JsonSerializerOptions J = new() { WriteIndented = true, PropertyNameCaseInsensitive = true };
     private sealed record CacheFile(DateTime ScannedAt, List<GameInfo> Games);
 
@@ -76,7 +76,7 @@ public static class GameCache
     /// so callers never see an I/O exception from here.
     /// </summary>
     private static CacheFile? Read()
-    { try { return File.Exists(File_) ? JsonSerializer.Deserialize<CacheFile>(File.ReadAllText(File_), J) : null; } catch { return null; } }
+    { try { return File.Exists(FilePath) ? JsonSerializer.Deserialize<CacheFile>(File.ReadAllText(FilePath), J) : null; } catch { return null; } }
     private static void Write(CacheFile c)
-    { try { File.WriteAllText(File_, JsonSerializer.Serialize(c, J)); } catch { } }
+    { try { File.WriteAllText(FilePath, JsonSerializer.Serialize(c, J)); } catch { } }
 }

@@ -34,7 +34,7 @@ public static class DisplayDoctor
         public int Y;
     }
 
-    // QuariNix runs asInvoker, so we ask about the monitor each window is actually
+    // Quarinix runs asInvoker, so we ask about the monitor each window is actually
     // on rather than asking for the primary and guessing everywhere else.
     private static int ScaleAt(int x, int y)
     {
@@ -44,12 +44,12 @@ public static class DisplayDoctor
             // GetScaleFactorForMonitor returns an HRESULT, so zero means success. The point is
             // nudged one pixel inside the monitor's top-left corner, and DEFAULTTONEAREST still
             // yields a monitor if it lands in a gap.
-            var last = GetScaleFactorForMonitor(
+            var hr = GetScaleFactorForMonitor(
                 MonitorFromPoint(new POINT { X = x + 1, Y = y + 1 }, MONITOR_DEFAULTTONEAREST),
                 out var s);
             // A failed call or a non-positive factor reads as 100%, meaning no scaling, so scaling
             // is never flagged from bad data.
-            return last == 0 && s > 0 ? s : 100;
+            return hr == 0 && s > 0 ? s : 100;
         }
         catch { return 100; }
     }

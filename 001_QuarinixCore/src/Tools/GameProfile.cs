@@ -36,16 +36,16 @@ public static class GameProfileStore
         Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() }
     };
 
-    private static string File_ => Path.Combine(AppPaths.UserData, "game-profiles.json");
+    private static string FilePath => Path.Combine(AppPaths.UserData, "game-profiles.json");
 
     public static Dictionary<string, GameProfile> LoadAll(bool forWrite = false)
     {
         try
         {
-            if (!System.IO.File.Exists(File_)) return new();
+            if (!System.IO.File.Exists(FilePath)) return new();
             // Any read or parse failure gives an empty set, except for Save, which must not write
             // that empty set over every other game's profile.
-            return JsonSerializer.Deserialize<Dictionary<string, GameProfile>>(System.IO.File.ReadAllText(File_), J) ?? new();
+            return JsonSerializer.Deserialize<Dictionary<string, GameProfile>>(System.IO.File.ReadAllText(FilePath), J) ?? new();
         }
         catch when (!forWrite) { return new(); }
     }
@@ -65,7 +65,7 @@ public static class GameProfileStore
         var all = LoadAll(forWrite: true);
         var stamped = profile with { UpdatedAt = DateTime.Now };
         all[profile.GameId] = stamped;
-        System.IO.File.WriteAllText(File_, JsonSerializer.Serialize(all, J));
+        System.IO.File.WriteAllText(FilePath, JsonSerializer.Serialize(all, J));
         return stamped;
     }
 
@@ -74,7 +74,7 @@ public static class GameProfileStore
         var all = LoadAll();
         if (!all.Remove(gameId)) return false;
         // Returns false when the write fails, even though the entry existed.
-        try { System.IO.File.WriteAllText(File_, JsonSerializer.Serialize(all, J)); }
+        try { System.IO.File.WriteAllText(FilePath, JsonSerializer.Serialize(all, J)); }
         catch { return false; }
         return true;
     }

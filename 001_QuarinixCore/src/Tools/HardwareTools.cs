@@ -151,7 +151,7 @@ internal static class HardwareTools
         // No PagingFiles entries at all is the fully system-managed case.
         var managed = entries.Length == 0;
         var fixedSize = false;
-        var lastMax = 0;
+        var largestMax = 0;
 
         foreach (var e in entries)
         {
@@ -163,7 +163,7 @@ internal static class HardwareTools
             var max = parts.Length > 2 && int.TryParse(parts[2], out var m) ? m : 0;
             // This is the largest maximum across all entries, not the last one read. For
             // "C:\pagefile.sys 4096 6144" plus a system-managed entry it ends at 6144.
-            lastMax = Math.Max(lastMax, max);
+            largestMax = Math.Max(largestMax, max);
             // One fixed entry is enough to count the whole configuration as fixed, even if other
             // entries still resize.
             if (initial > 0 && initial == max) fixedSize = true;
@@ -207,10 +207,10 @@ internal static class HardwareTools
 
         // Only fires when a maximum is actually set. System-managed entries leave it at 0 and skip
         // this check.
-        if (lastMax > 0 && lastMax < 8192 && totalGb <= 16)
+        if (largestMax > 0 && largestMax < 8192 && totalGb <= 16)
             findings.Add(new HealthItem("small", HealthLevel.Bad,
                 "The page file is too small for heavy games",
-                $"It tops out at {lastMax} MB. Tarkov, FiveM and Rust all commit more than your installed RAM " +
+                $"It tops out at {largestMax} MB. Tarkov, FiveM and Rust all commit more than your installed RAM " +
                 $"on a busy map. {recommended} GB is the figure their own developers give.", null));
 
         return new ToolOutcome("page-file", "Page file sizing", Toolbox.Worst(findings),
@@ -274,13 +274,13 @@ internal static class HardwareTools
 
     public static ToolOutcome ShaderCaches()
     {
-        var cs2 = ShaderCache.Scan();
+        var caches = ShaderCache.Scan();
 
-        var size = cs2.Sum(e => e.Bytes);
+        var size = caches.Sum(e => e.Bytes);
         // 2L << 30 is 2,147,483,648 bytes (2 GiB). Each cache is flagged against it, and the total
         // below uses the same limit. So the finding can appear even when no single cache is
         // flagged.
-        var rows = cs2.Select(e => new ToolRow(e.Name, $"{e.Size} · {e.Files} file(s)", e.Detail,
+        var rows = caches.Select(e => new ToolRow(e.Name, $"{e.Size} · {e.Files} file(s)", e.Detail,
             e.Bytes > 2L << 30 ? "warn" : "")).ToList();
         var findings = new List<HealthItem>();
 
@@ -294,10 +294,10 @@ internal static class HardwareTools
 
         // The clear action is offered only when at least one cache was found.
         return new ToolOutcome("shader-cache", "Shader cache inspector", Toolbox.Worst(findings),
-            cs2.Count == 0
+            caches.Count == 0
                 ? "No shader caches on this machine yet."
-                : $"{CacheCleaner.HumanSize(size)} across {cs2.Count} cache(s).",
-            rows, findings, cs2.Count > 0 ? "clear-shaders" : null, cs2.Count > 0 ? "Clear every shader cache" : null);
+                : $"{CacheCleaner.HumanSize(size)} across {caches.Count} cache(s).",
+            rows, findings, caches.Count > 0 ? "clear-shaders" : null, caches.Count > 0 ? "Clear every shader cache" : null);
     }
 
     // ---- Driver age -------------------------------------------------------
@@ -383,30 +383,30 @@ internal static class HardwareTools
             // One finding per class, against the first reported driver —
             // reporting both halves of an integrated-plus-discrete machine says
             // the same thing twice.
-            var worst = byAge.FirstOrDefault();
+            var first = byAge.FirstOrDefault();
             // FirstOrDefault on a value tuple returns the default tuple when the class had no
             // drivers. Its null Name is the only sign of that, so the check must stay on Name.
-            if (worst.Name is null) continue;
-            var age = worst.Date is null ? -1 : (int)((DateTime.Now - worst.Date.Value).TotalDays / 30);
+            if (first.Name is null) continue;
+            var age = first.Date is null ? -1 : (int)((DateTime.Now - first.Date.Value).TotalDays / 30);
 
             // The in-box test comes first, so a graphics card on Windows' own driver never also
             // gets the age warning. A date of -1 (unknown) never passes any age threshold.
-            if (kind == "Graphics" && worst.InBox)
+            if (kind == "Graphics" && first.InBox)
                 findings.Add(new HealthItem("inbox-gpu", HealthLevel.Bad,
                     "Your graphics card is on Windows' own driver",
-                    $"\"{worst.Name}\" is the basic driver Windows installs so the screen works at all. It has no " +
+                    $"\"{first.Name}\" is the basic driver Windows installs so the screen works at all. It has no " +
                     "game optimisations and often no proper power management. Install the real driver from NVIDIA, " +
                     "AMD or Intel — this is usually the largest single improvement available to a machine.", null));
             else if (kind == "Graphics" && age > 12)
                 findings.Add(new HealthItem("old-gpu", HealthLevel.Warning,
                     $"The graphics driver is about {age} months old",
-                    $"{worst.Name}, dated {worst.Date:MMM yyyy}. New titles regularly ship with driver-side " +
+                    $"{first.Name}, dated {first.Date:MMM yyyy}. New titles regularly ship with driver-side " +
                     "optimisations worth double-digit percentages on release day, and a driver this old predates " +
                     "several of them.", null));
-            else if (kind == "Network" && age > 36 && !worst.InBox)
+            else if (kind == "Network" && age > 36 && !first.InBox)
                 findings.Add(new HealthItem("old-net", HealthLevel.Info,
                     $"The network driver is about {age / 12} years old",
-                    $"{worst.Name} from {worst.Date:MMM yyyy}. Rarely a performance problem, occasionally a " +
+                    $"{first.Name} from {first.Date:MMM yyyy}. Rarely a performance problem, occasionally a " +
                     "source of packet loss under load on Realtek and Killer parts.", null));
         }
 

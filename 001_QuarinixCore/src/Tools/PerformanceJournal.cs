@@ -24,17 +24,17 @@ public static class PerformanceJournal
     private static readonly JsonSerializerOptions J = new() { WriteIndented = true, PropertyNameCaseInsensitive = true, Converters = { new JsonStringEnumConverter() } };
     private static readonly object Lock = new();
 
-    private static string File_ => Path.Combine(AppPaths.ProgramData, "journal.json");
+    private static string FilePath => Path.Combine(AppPaths.ProgramData, "journal.json");
 
     /// <summary>Load the timeline, newest first.</summary>
     public static List<JournalEntry> Load()
     {
         try
         {
-            if (!System.IO.File.Exists(File_)) return new();
+            if (!System.IO.File.Exists(FilePath)) return new();
             // A missing, unreadable or malformed file, or a literal JSON null, all give an empty
             // list, so the next Add overwrites a corrupt file with just the new entry.
-            return JsonSerializer.Deserialize<List<JournalEntry>>(System.IO.File.ReadAllText(File_), J) ?? new();
+            return JsonSerializer.Deserialize<List<JournalEntry>>(System.IO.File.ReadAllText(FilePath), J) ?? new();
         }
         catch { return new(); }
     }
@@ -49,7 +49,7 @@ public static class PerformanceJournal
             var all = Load();
             all.Insert(0, entry);
             if (all.Count > MaxEntries) all = all.Take(MaxEntries).ToList();
-            try { System.IO.File.WriteAllText(File_, JsonSerializer.Serialize(all, J)); } catch { /* not fatal */ }
+            try { System.IO.File.WriteAllText(FilePath, JsonSerializer.Serialize(all, J)); } catch { /* not fatal */ }
         }
     }
 
@@ -100,7 +100,7 @@ public static class PerformanceJournal
         lock (Lock)
         {
             // Returns true also when there was no file to delete.
-            try { if (System.IO.File.Exists(File_)) System.IO.File.Delete(File_); return true; }
+            try { if (System.IO.File.Exists(FilePath)) System.IO.File.Delete(FilePath); return true; }
             catch { return false; }
         }
     }
