@@ -96,7 +96,7 @@ public sealed class AdvanceBoost
 
         // Taken before any stage runs, so the baseline reflects none of this run's changes.
         var before = Readiness.Measure();
-        LogStage("measure-before", "Measure the machine", "ok", $"Readiness {before.Score}/{100} (grade {before.Grade}) before anything was changed.");
+        LogStage("measure-before", "Measure the machine", "ok", $"Readiness {before.Score}/100 (grade {before.Grade}) before anything was changed.");
 
         // The engine takes the restore point itself as part of the tweaks stage, when requested.
         List<TweakResult> results = new();
@@ -182,13 +182,13 @@ public sealed class AdvanceBoost
         int gainPercent = before.Score <= 0 ? 0 : (int)Math.Round((double)(after.Score - before.Score) / before.Score * 100);
         // This is in points out of 100 and is negative when the score fell.
         int gain        = after.Score - before.Score;
-        LogStage("measure-after", "Measure again", "ok", $"Readiness {after.Score}/{100} (grade {after.Grade}).");
+        LogStage("measure-after", "Measure again", "ok", $"Readiness {after.Score}/100 (grade {after.Grade}).");
 
         // Only a positive gain gets the before-and-after sentence. Zero or negative gain gets the
         // top-of-scale wording when the starting score is at least 90, and the restart advice
         // otherwise.
         string headline = gain > 0
-            ? $"Readiness went from {before.Score} to {after.Score} out of {100} — " +
+            ? $"Readiness went from {before.Score} to {after.Score} out of 100 — " +
               $"a {gainPercent}% improvement in what this machine is doing with your hardware." +
               (reboot ? " Some of it only takes effect after a restart." : "")
             : before.Score >= 90

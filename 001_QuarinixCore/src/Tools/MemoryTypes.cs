@@ -1,5 +1,3 @@
-using Quarinix.Core.Win;
-
 namespace Quarinix.Core.Tools;
 
 public sealed record MemorySnapshot(long TotalMb, long AvailableMb, long CommittedMb, long CommitLimitMb, long CachedMb)

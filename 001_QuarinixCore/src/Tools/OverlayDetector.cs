@@ -1,10 +1,9 @@
-using System.Diagnostics;
 using Quarinix.Core.Win;
 
 namespace Quarinix.Core.Tools;
 
 /// <summary>
-/// FEATURE: overlay inventory.
+/// Overlay inventory.
 ///
 /// Every overlay hooks the game's frame: it intercepts present calls, draws
 /// something extra, and those with networking or voice chat also handle

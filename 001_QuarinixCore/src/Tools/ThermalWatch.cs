@@ -1,7 +1,4 @@
-using System.Security.Principal;
-using Microsoft.Win32;
 using System.Globalization;
-using System.Net.Http;
 using System.Runtime.InteropServices;
 using Quarinix.Core.Win;
 
@@ -182,9 +179,8 @@ public static class ThermalWatch
         // Invariant culture reads "." as the decimal point whatever the user's locale is.
         double Num(int i)
         {
-            double v;
             // A value that does not parse reads as 0.
-            return double.TryParse(p[i], NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : 0;
+            return double.TryParse(p[i], NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;
         }
 
         ulong mask = 0;
@@ -192,11 +188,10 @@ public static class ThermalWatch
         // Only a 0x-prefixed value is read; anything else leaves the mask at 0.
         if (rawMask.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
         {
-            string maskBody = rawMask;
             // The "0x" is cut off before the hex parse, and a failed parse leaves the mask at 0.
             // For example, "0x0000000000000044" sets bits 0x40 and 0x04, which gives both the
             // thermal-throttling and the power-limit findings.
-            ulong.TryParse(maskBody.Substring(2, maskBody.Length - 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out mask);
+            ulong.TryParse(rawMask.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out mask);
         }
 
         // A field that failed to parse comes through as 0, so an unreadable temperature never
