@@ -21,12 +21,9 @@ namespace Quarinix.App;
 /// </summary>
 public class MainForm : Form
 {
-    const int Port = 4951;
-    /// <summary>
-    /// Must name the same port as Port; Program.WakeExistingCopy also hard-codes 4951, so all three
-    /// change together.
-    /// </summary>
-    const string BaseUrl = "http://localhost:4951";
+    /// <summary>Program.WakeExistingCopy reaches a running copy on this port too.</summary>
+    internal const int Port = 4951;
+    static readonly string BaseUrl = $"http://localhost:{Port}";
 
     readonly WebView2 _web = new();
     readonly Label _loading = new();
@@ -96,12 +93,12 @@ public class MainForm : Form
     {
         // The config is loaded on every call, so text follows a language change made while the app
         // runs.
-        string l = TweakText.Normalize(QuarinixConfig.Load().Language);
+        string lang = TweakText.Normalize(QuarinixConfig.Load().Language);
         return key switch
         {
-            "open" => l switch { "th" => "เปิดหน้าต่าง Quarinix", "zh" => "打开 Quarinix", "ja" => "Quarinix を開く", _ => "Open Quarinix" },
-            "quit" => l switch { "th" => "ปิดโปรแกรมจริงๆ", "zh" => "完全退出", "ja" => "完全に終了", _ => "Quit Quarinix" },
-            "hidden" => l switch { "th" => "Quarinix ยังทำงานอยู่ในพื้นหลัง — โหมดอัตโนมัติยังเฝ้าเกมให้อยู่ คลิกไอคอนนี้เพื่อเปิดหน้าต่างกลับมา",
+            "open" => lang switch { "th" => "เปิดหน้าต่าง Quarinix", "zh" => "打开 Quarinix", "ja" => "Quarinix を開く", _ => "Open Quarinix" },
+            "quit" => lang switch { "th" => "ปิดโปรแกรมจริงๆ", "zh" => "完全退出", "ja" => "完全に終了", _ => "Quit Quarinix" },
+            "hidden" => lang switch { "th" => "Quarinix ยังทำงานอยู่ในพื้นหลัง — โหมดอัตโนมัติยังเฝ้าเกมให้อยู่ คลิกไอคอนนี้เพื่อเปิดหน้าต่างกลับมา",
                                    "zh" => "Quarinix 仍在后台运行——自动模式继续监视游戏。点击此图标可重新打开窗口。",
                                    "ja" => "Quarinix はバックグラウンドで動作中です。自動モードはゲームを監視し続けます。このアイコンをクリックすると再表示します。",
                                    _ => "Quarinix is still running in the background — automatic mode keeps watching for a game. Click this icon to bring the window back." },
@@ -200,12 +197,12 @@ public class MainForm : Form
 
         // WebView2 user-data folder in a place that's always writable (not next to the exe,
         // which Program Files blocks).
-        string ud = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Quarinix", "WebView2");
-        Directory.CreateDirectory(ud);
+        string userDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Quarinix", "WebView2");
+        Directory.CreateDirectory(userDataFolder);
 
         try
         {
-            var env = await CoreWebView2Environment.CreateAsync(null, ud, null);
+            var env = await CoreWebView2Environment.CreateAsync(null, userDataFolder, null);
             await _web.EnsureCoreWebView2Async(env);
         }
         catch (Exception ex)

@@ -54,8 +54,7 @@ static class Program
         {
             // The 3-second timeout caps how long a second launch can hang on an unresponsive copy.
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(3) };
-            // The port must match MainForm.Port.
-            http.GetAsync("http://localhost:4951/api/show").GetAwaiter().GetResult();
+            http.GetAsync($"http://localhost:{MainForm.Port}/api/show").GetAwaiter().GetResult();
         }
         catch { /* no reachable copy — nothing to wake */ }
     }
